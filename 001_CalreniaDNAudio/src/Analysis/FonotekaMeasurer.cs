@@ -40,7 +40,7 @@ public sealed class FonotekaMeasurer
     {
         var done = 0;
         var failed = 0;
-        var eta = new Eta(minSamples: 20);
+        var eta = new Eta(minimumDone: 20);
         var gate = new object();
         // Every run starts unpaused, even if Pause was called before.
         _running.Set();

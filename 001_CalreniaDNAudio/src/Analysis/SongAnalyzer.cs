@@ -92,7 +92,7 @@ public static class SongAnalyzer
 
                     if (abs_v >= 0.9999f)
                     {
-                        if (++full[c] >= 3) mark |= WaveMark.Clipped;
+                        if (++full[c] >= 3) mark |= WaveMark.Clip;
                     }
                     else
                         full[c] = 0;
@@ -109,7 +109,7 @@ public static class SongAnalyzer
                         // of flagged samples adds one.
                         if (frames - click_until > rate / 20) clicks++;
                         click_until = frames;
-                        mark |= WaveMark.Discontinuity;
+                        mark |= WaveMark.Click;
                     }
                     // Shifts the three-sample window; value holds the previous sample, which
                     // becomes the middle on the next pass.
@@ -169,12 +169,12 @@ public static class SongAnalyzer
             ? (int)Math.Round(1000.0 * (declaredFrames - frames) / rate) : 0;
 
         var bandwidth = spectrum.Result(lossless);
-        // A limited band with a sharp edge counts as Limited, a gradual one as Filtered.
+        // A limited band with a sharp edge counts as SharpCut, a gradual one as Gradual.
         var bandwidthKind = bandwidth.Status switch
         {
-            AudioBandwidthStatus.Normal => BandwidthKind.Normal,
+            AudioBandwidthStatus.Normal => BandwidthKind.Full,
             AudioBandwidthStatus.LossySuspect => BandwidthKind.LossySuspect,
-            AudioBandwidthStatus.Limited => bandwidth.Sharp ? BandwidthKind.Limited : BandwidthKind.Filtered,
+            AudioBandwidthStatus.Limited => bandwidth.Sharp ? BandwidthKind.SharpCut : BandwidthKind.Gradual,
             _ => BandwidthKind.Unknown,
         };
 
@@ -202,7 +202,7 @@ public static class SongAnalyzer
             LinearToDecibels(level.SamplePeak), loudness.MaxMomentary(), level.ClipEvents, level.ClippedSamples, dropoutRanges.Count,
             Rms(0), channels > 1 ? Rms(1) : Rms(0), heights, wave_marks, null)
         {
-            BandwidthHz = bandwidthKind != BandwidthKind.Unknown ? bandwidth.EdgeHz : null,
+            BandwidthHz = bandwidthKind != BandwidthKind.Unknown ? bandwidth.FrequencyHz : null,
             Bandwidth = bandwidthKind,
             LeadingMs = (int?)silence_start?.TotalMilliseconds ?? 0,
             TrailingMs = (int?)silence_end?.TotalMilliseconds ?? 0,

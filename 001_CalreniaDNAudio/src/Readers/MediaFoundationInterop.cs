@@ -9,7 +9,7 @@ namespace Calrenia.DN.Audio.Readers;
 
 [GeneratedComInterface(StringMarshalling = StringMarshalling.Utf16)]
 [Guid("c40a00f2-b93a-4d80-ae8c-5a1c634f58e4")]
-interface IMFSample : IMFAttributes {
+partial interface IMFSample : IMFAttributes {
     [PreserveSig] int GetSampleFlags(out int flags);
     [PreserveSig] int SetSampleFlags(int flags);
     [PreserveSig] int GetSampleTime(out long time);
@@ -19,6 +19,11 @@ interface IMFSample : IMFAttributes {
     [PreserveSig] int GetBufferCount(out int count);
     [PreserveSig] int GetBufferByIndex(int index, out nint buffer);
     [PreserveSig] int ConvertToContiguousBuffer(out nint buffer);
+}
+
+[GeneratedComInterface(StringMarshalling = StringMarshalling.Utf16)]
+[Guid("44ae0fa8-ea31-4109-8d2e-4cae4997c555")]
+partial interface IMFMediaType : IMFAttributes {
 }
 
 #pragma warning restore SYSLIB1096
@@ -39,8 +44,14 @@ internal static unsafe class MediaFoundationInterop {
         }
     }
 
+    /// <summary>
+    /// Takes over the reference that an out parameter handed over: the wrapper holds its own, so
+    /// the raw one is released here.
+    /// </summary>
     internal static T Wrap<T>(nint raw) where T : class {
-        return (T)Com.GetOrCreateObjectForComInstance(raw, CreateObjectFlags.UniqueInstance);
+        var wrapper = (T)Com.GetOrCreateObjectForComInstance(raw, CreateObjectFlags.UniqueInstance);
+        Marshal.Release(raw);
+        return wrapper;
     }
 
     /// <summary>
@@ -107,6 +118,12 @@ internal static unsafe class MediaFoundationInterop {
 
     [DllImport("mfplat.dll", ExactSpelling = true)]
     internal static extern int MFCreateMediaType(out nint mediaType);
+
+    [DllImport("mfplat.dll", ExactSpelling = true)]
+    internal static extern int MFCreateAsyncResult(nint unknownObject, nint callback, nint state, out nint asyncResult);
+
+    [DllImport("mfplat.dll", ExactSpelling = true)]
+    internal static extern int MFInvokeCallback(nint asyncResult);
 
     [DllImport("ole32.dll", ExactSpelling = true)]
     internal static extern int PropVariantClear(nint prop);

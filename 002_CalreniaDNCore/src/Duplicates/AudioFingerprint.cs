@@ -34,6 +34,29 @@ public sealed class AudioFingerprint
 
     private const byte FormatVersion = 1;
 
+    /// <summary>What Deserialize reads: "CFP", the version, the count, the decoded milliseconds, then the deflated codes as XOR deltas and the silence bits.</summary>
+    public byte[] Serialize()
+    {
+        int count = Codes.Length;
+        var raw = new byte[count * 4 + (count + 7) / 8];
+        uint previous = 0;
+        for (int i = 0; i < count; i++)
+        {
+            BinaryPrimitives.WriteUInt32LittleEndian(raw.AsSpan(i * 4), Codes[i] ^ previous);
+            previous = Codes[i];
+            if (Silent[i]) raw[count * 4 + i / 8] |= (byte)(1 << (i % 8));
+        }
+        var output = new MemoryStream();
+        output.Write([(byte)'C', (byte)'F', (byte)'P', FormatVersion]);
+        Span<byte> header = stackalloc byte[8];
+        BinaryPrimitives.WriteInt32LittleEndian(header, count);
+        BinaryPrimitives.WriteInt32LittleEndian(header[4..], (int)Math.Round(DecodedDuration.TotalMilliseconds));
+        output.Write(header);
+        using (var deflater = new DeflateStream(output, CompressionLevel.Optimal, leaveOpen: true))
+            deflater.Write(raw);
+        return output.ToArray();
+    }
+
     public static AudioFingerprint Deserialize(ReadOnlySpan<byte> data)
     {
         if (data.Length < 12 || data[0] != 'C' || data[1] != 'F' || data[2] != 'P' || data[3] != FormatVersion)

@@ -50,7 +50,7 @@ public sealed class DuplicateStore
                 Artist: Text(5),
                 Title: Text(6),
                 Album: Text(7),
-                Bitrate: Int(8),
+                BitrateKbps: Int(8),
                 SampleRate: Int(9),
                 Bits: Int(10),
                 Channels: Int(11),
@@ -58,9 +58,9 @@ public sealed class DuplicateStore
                 Score: ScoreValue(13),
                 Problems: Text(14),
                 BandwidthHz: ScoreValue(15),
-                BandwidthKind: (BandwidthKind)reader.GetInt32(16),
+                Bandwidth: (BandwidthKind)reader.GetInt32(16),
                 IntegratedLufs: ScoreValue(17),
-                TruePeak: ScoreValue(18),
+                TruePeakDbtp: ScoreValue(18),
                 LeadingMs: reader.GetInt32(19),
                 TrailingMs: reader.GetInt32(20)));
 

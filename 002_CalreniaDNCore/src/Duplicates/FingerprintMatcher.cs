@@ -85,7 +85,7 @@ public static class FingerprintMatcher
             if (winner.Ber <= SameMaxBer && coverage >= SameMinCoverage && winnerWorst <= SameMaxWindowBer && winnerStable >= MinOffsetStability)
                 return Same(winner, coverage, a, b);
             if (winner.Ber <= ProbableMaxBer && coverage >= ProbableMinCoverage && winnerWorst <= ProbableMaxWindowBer && winnerStable >= MinOffsetStability)
-                return new FingerprintMatch(RecordingRelation.ProbableSameRecording, winner.Ber, winner.Offset, coverage,
+                return new FingerprintMatch(RecordingRelation.ProbablySame, winner.Ber, winner.Offset, coverage,
                     string.Create(Serbian, $"Zvuk je vrlo sličan (podudarnost {Percent(winner.Ber)}), ali ne dovoljno za sigurnu odluku — moguća jaka obrada, šum ili drugi master. Preslušaj."));
         }
 
@@ -180,7 +180,7 @@ public static class FingerprintMatcher
         // at 21.5 frames per second, which exceeds the 12 s limit.
         double extraSeconds = (Math.Max(a.NonSilent, b.NonSilent) - g.Count) / AudioFingerprint.FramesPerSecond;
         if (extraSeconds > MaxExtraSoundSeconds)
-            return new FingerprintMatch(RecordingRelation.ProbableSameRecording, g.Ber, g.Offset, coverage,
+            return new FingerprintMatch(RecordingRelation.ProbablySame, g.Ber, g.Offset, coverage,
                 string.Create(Serbian, $"Isti zvuk gde se preklapaju (podudarnost {Percent(g.Ber)}), ali jedna verzija ima oko {extraSeconds:0} s zvuka više — možda produžena ili mnogo kraća verzija (ili je drugoj odsečen deo). Preslušaj i potvrdi."));
         return new FingerprintMatch(RecordingRelation.SameRecording, g.Ber, g.Offset, coverage, SameEvidence(g.Ber, coverage, a, b));
     }

@@ -11,6 +11,8 @@ public enum RecordingRelation
 	ProbablySame,
 	OtherVersion,
 	DifferentRecording,
+	SameMasterDuplicateMontage,
+	Unknown,
 }
 
 /// <summary>

@@ -85,18 +85,18 @@ public sealed class LibraryScanner
                     dirty.Add(file);
                     changed++;
                 }
-                else if (!had.IsPresent) show.Add(had.Id);
+                else if (!had.Present) show.Add(had.Id);
                 else unchanged++;
             }
 
             // Eerder gevonden bestanden die er nu niet meer staan.
             var lost = known
-                .Where(k => k.Value.IsPresent && !seen.Contains(k.Key))
+                .Where(k => k.Value.Present && !seen.Contains(k.Key))
                 .Select(k => k.Value.Id)
                 .ToList();
 
             // Niets ervan weg als dit meer dan de helft van deze map is.
-            var owned = known.Count(k => k.Value.IsPresent);
+            var owned = known.Count(k => k.Value.Present);
             // Nothing is marked absent when at least MassMinimum files and more than MassShare of
             // the present ones vanish together. With 120 present and 70 lost, 70 >= 50 and 70 >
             // 60, so the folder is only reported. With 30 present and all 30 lost, 30 < 50, so

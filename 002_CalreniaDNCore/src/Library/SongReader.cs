@@ -28,16 +28,16 @@ public static class SongReader
             return new SongInfo(
                 Format: track.AudioFormat.ShortName,
                 DurationMs: (int)Math.Round(track.DurationMs),
-                Bitrate: track.Bitrate > 0 ? track.Bitrate : null,
+                BitrateKbps: track.Bitrate > 0 ? track.Bitrate : null,
                 SampleRate: track.SampleRate > 0 ? (int)track.SampleRate : null,
                 Channels: track.ChannelsArrangement?.NbChannels is { } channels and > 0 ? channels : null,
-                BitDepth: track.BitDepth > 0 ? track.BitDepth : null,
+                Bits: track.BitDepth > 0 ? track.BitDepth : null,
                 Artist: Text(track.Artist),
                 Title: Text(track.Title),
                 Album: Text(track.Album),
                 Year: track.Year is { } year and > 0 ? year : null,
                 Genre: Text(track.Genre),
-                Error: null);
+                ReadError: null);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException
                                   or ArgumentException or InvalidOperationException or IndexOutOfRangeException
@@ -47,7 +47,7 @@ public static class SongReader
         }
     }
 
-    private static SongInfo Unreadable(string why) => new(null, null, null, null, null, null, null, null, null, null, null, Error: why);
+    private static SongInfo Unreadable(string why) => new(null, null, null, null, null, null, null, null, null, null, null, ReadError: why);
 
     /// <summary>
     /// Blank or whitespace-only tags become null, and others are trimmed, so " " and "" are never

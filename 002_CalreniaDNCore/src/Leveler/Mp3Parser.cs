@@ -96,17 +96,21 @@ internal static class Mp3Parser
             : 8 + (mono ? 1 : 2) + channel * 63;
     }
 
-    /// <summary>Where "Xing" or "Info" starts in the info frame; 0 when it has neither.</summary>
+    /// <summary>
+    /// Where "Xing" or "Info" starts in the info frame; 0 when it has neither. Encoders place it
+    /// right after the side info, some counting the CRC and some (LAME) not.
+    /// </summary>
     public static int InfoTagOffset(ReadOnlySpan<byte> data, Mp3Frame infoFrame)
     {
-        var at = infoFrame.SideInfoOffset + infoFrame.Header.SideInfoLength;
-        if (at + 8 > data.Length)
+        foreach (var at in (int[])[infoFrame.SideInfoOffset + infoFrame.Header.SideInfoLength, infoFrame.Offset + 4 + infoFrame.Header.SideInfoLength])
         {
-            return 0;
+            if (at + 8 <= data.Length && (data.Slice(at, 4).SequenceEqual("Xing"u8) || data.Slice(at, 4).SequenceEqual("Info"u8)))
+            {
+                return at;
+            }
         }
 
-        var id = data.Slice(at, 4);
-        return id.SequenceEqual("Xing"u8) || id.SequenceEqual("Info"u8) ? at : 0;
+        return 0;
     }
 
     private static bool IsVbri(ReadOnlySpan<byte> data, Mp3Frame frame) =>

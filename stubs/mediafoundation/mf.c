@@ -454,7 +454,8 @@ typedef struct {
     AVPacket *packet;
     AVFrame *frame;
     int index, selected, decodeToFloat, ended, draining;
-    int64_t next; /* ticks of the next packet when a frame carries no time */
+    int64_t next;   /* ticks of the next packet when a frame carries no time */
+    int64_t origin; /* the stream time that plays at 0, after the samples an encoder put first */
 } Reader;
 
 /* FFmpeg reads the file only through the byte stream: BeginRead, completed through the callback. */
@@ -538,7 +539,7 @@ static HRESULT ReaderSetPosition(Reader *r, const GUID *format, const uint8_t *v
     if (!variant || *(const uint16_t *)variant != VT_I8) return E_INVALIDARG;
     int64_t ticks = *(const int64_t *)(variant + 8);
     AVStream *st = r->format->streams[r->index];
-    int64_t ts = av_rescale_q(ticks, (AVRational){ 1, TICKS }, st->time_base);
+    int64_t ts = av_rescale_q(ticks, (AVRational){ 1, TICKS }, st->time_base) + r->origin;
     if (av_seek_frame(r->format, r->index, ts, AVSEEK_FLAG_BACKWARD) < 0) return E_FAIL;
     avcodec_flush_buffers(r->codec);
     r->ended = r->draining = 0;
@@ -585,7 +586,7 @@ static int Decode(Reader *r, Sample **out) {
 
             AVStream *st = r->format->streams[r->index];
             int64_t pts = f->best_effort_timestamp;
-            s->time = pts == AV_NOPTS_VALUE ? r->next : av_rescale_q(pts, st->time_base, (AVRational){ 1, TICKS });
+            s->time = pts == AV_NOPTS_VALUE ? r->next : av_rescale_q(pts - r->origin, st->time_base, (AVRational){ 1, TICKS });
             s->duration = (int64_t)count * TICKS / f->sample_rate;
             r->next = s->time + s->duration;
             av_frame_unref(f);
@@ -644,7 +645,7 @@ static HRESULT ReaderFlush(Reader *r, uint32_t stream) {
 static HRESULT ReaderGetPresentationAttribute(Reader *r, uint32_t stream, const GUID *key, uint8_t *variant) {
     if (stream != MEDIA_SOURCE || !Same(key, &MF_PD_DURATION)) return MF_E_ATTRIBUTENOTFOUND;
     AVStream *st = r->format->streams[r->index];
-    int64_t ticks = st->duration > 0 ? av_rescale_q(st->duration, st->time_base, (AVRational){ 1, TICKS })
+    int64_t ticks = st->duration > 0 ? av_rescale_q(st->duration - r->origin, st->time_base, (AVRational){ 1, TICKS })
                   : r->format->duration > 0 ? r->format->duration * (TICKS / AV_TIME_BASE) : 0;
     if (ticks <= 0) return MF_E_ATTRIBUTENOTFOUND;
     memset(variant, 0, 24);
@@ -949,6 +950,8 @@ HRESULT MFCreateSourceReaderFromByteStream(void *stream, void *attributes, void 
     if (avcodec_parameters_to_context(r->codec, r->format->streams[r->index]->codecpar) < 0
         || avcodec_open2(r->codec, decoder, NULL) < 0)
         goto fail;
+    int64_t start = r->format->streams[r->index]->start_time;
+    r->origin = start == AV_NOPTS_VALUE ? 0 : start;
     r->selected = 1;
     *out = r;
     return S_OK;

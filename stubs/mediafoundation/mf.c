@@ -794,7 +794,11 @@ static const GUID *const WriterIids[] = { &IID_IMFSinkWriter, NULL };
 
 /* ---- Exports ------------------------------------------------------------------------------------------ */
 
-HRESULT MFStartup(uint32_t version, uint32_t flags) { return S_OK; }
+/* FFmpeg keeps its warnings (such as gapless trimming notes) to itself; errors still show. */
+HRESULT MFStartup(uint32_t version, uint32_t flags) {
+    av_log_set_level(AV_LOG_ERROR);
+    return S_OK;
+}
 
 HRESULT MFShutdown(void) { return S_OK; }
 

@@ -33,8 +33,8 @@ public class DuplicateTests
     [Fact]
     public void NamesCompareSpellingsAndKnowVersions()
     {
-        var live = Names.Of("Artist", "Song (Live)", null, "/m/x.mp3");
-        var plain = Names.Of(null, null, null, "/m/artist - song.mp3");
+        var live = Names.Of(null, null, null, "/m/Artist – Song (Live).mp3");
+        var plain = Names.Of("artist", "song", null, "/m/x.mp3");
         Assert.Equal((plain.ArtistKey, plain.TitleKey), (live.ArtistKey, live.TitleKey));
         Assert.Equal(VersionKinds.Live, Names.Conflict(live.Kinds, plain.Kinds));
         Assert.Equal("uživo", Names.Describe(VersionKinds.Live));

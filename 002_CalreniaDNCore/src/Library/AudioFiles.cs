@@ -14,7 +14,7 @@ public static class AudioFiles
     /// <summary>Every audio file under <paramref name="folder"/> and its subfolders; folders that can't be read are skipped.</summary>
     public static IEnumerable<FoundFile> Under(string folder)
     {
-        var options = new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 };
+        var options = new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true };
         foreach (var info in new DirectoryInfo(folder).EnumerateFiles("*", options))
         {
             if (Extensions.Contains(info.Extension))

@@ -15,5 +15,6 @@ if [ "${1:-test}" = example ]; then
     shift
     dotnet run --project example/Calrenia.DN.Example -- "$@"
 else
-    dotnet test Calrenia.DN.sln
+    dotnet build Calrenia.DN.sln
+    dotnet test Calrenia.DN.sln --no-build
 fi

@@ -33,7 +33,9 @@ Console.WriteLine($"Pretraga: nađeno {scan.Found}, novih {scan.Created}, promen
                   + $"vraćenih {scan.Back}, istih {scan.Unchanged}, nečitljivih {scan.Unreadable}, "
                   + $"nedostupnih foldera {scan.Unavailable.Count}, nebrisanih {scan.NotRemoved.Count}");
 
-var songs = library.Songs().Where(s => LibraryStore.Inside(s.Path, root)).ToList();
+// The songs of this folder, read again after each job that changes files.
+List<Song> RootSongs() => library.Songs().Where(s => LibraryStore.Inside(s.Path, root)).ToList();
+var songs = RootSongs();
 var (measured, failed) = await new FonotekaMeasurer(measures).MeasureAsync(
     songs.Select(s => (s.Id, s.Path, s.Size, s.Modified, s.BitrateKbps)).ToList(), null, CancellationToken.None);
 Console.WriteLine($"Merenje: {measured} izmereno, {failed} neuspešno");
@@ -57,7 +59,7 @@ foreach (var song in songs)
 var levelled = leveler.Apply(levelWork, new Progress<(int Done, int Of)>(), CancellationToken.None);
 Console.WriteLine($"Ujednačavanje: {levelled.Done} promenjeno" + string.Concat(levelled.Problems.Select(p => "\n  " + p)));
 
-songs = library.Songs().Where(s => LibraryStore.Inside(s.Path, root)).ToList();
+songs = RootSongs();
 var trimWork = new List<TrimWork>();
 foreach (var song in songs)
 {
@@ -79,7 +81,7 @@ foreach (var group in duplicates.Groups)
         Console.WriteLine($"    {member.Decision}: {member.Song.Path} — {member.Why}");
 }
 
-songs = library.Songs().Where(s => LibraryStore.Inside(s.Path, root)).ToList();
+songs = RootSongs();
 if (songs.FirstOrDefault(s => s.ReadError is null) is { } first)
 {
     using var player = new AudioPlayer(new AudioDecoder(), () => OperatingSystem.IsWindows() ? new WaveOutOutput() : new SilentOutput());

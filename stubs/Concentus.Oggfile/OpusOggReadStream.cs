@@ -29,9 +29,9 @@ public sealed class OpusOggReadStream
     public OpusOggReadStream(IOpusDecoder decoder, Stream stream)
     {
         _stream = stream;
-        var start = stream.CanSeek ? stream.Position : 0;
         if (stream.CanSeek)
         {
+            var start = stream.Position;
             IndexPages();
             stream.Position = start;
         }

@@ -83,9 +83,10 @@ public sealed class LibraryStore(Database database)
 	// Whether `path` is `folder` or somewhere within it: within, with a separator between (so that
 	// `/m/abcd` is not inside `/m/ab`), and insensitively - as the file system itself is, and as
 	// `AddFolder`'s decision not to keep a folder twice has to be.
+	// A root is kept with its separator (`/`, `C:\`), which is trimmed before one is added.
 	public static bool Inside(string path, string folder) =>
 		string.Equals(path, folder, StringComparison.OrdinalIgnoreCase)
-		|| path.StartsWith($"{folder}{Path.DirectorySeparatorChar}", StringComparison.OrdinalIgnoreCase);
+		|| path.StartsWith($"{folder.TrimEnd(Path.DirectorySeparatorChar)}{Path.DirectorySeparatorChar}", StringComparison.OrdinalIgnoreCase);
 
 	// What is known of its files already - path, id, size, modified, present - mapped by path,
 	// insensitively as the file system is.

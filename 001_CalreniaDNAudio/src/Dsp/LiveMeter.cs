@@ -14,6 +14,7 @@ public sealed class LiveMeter
 {
     readonly KWeightingFilter _filter;
     readonly int _channels;
+    readonly int _stride;
     readonly double[] _ring;
     int _ringAt;
     double _ringSum;
@@ -25,6 +26,7 @@ public sealed class LiveMeter
     {
         // Only one or two channels are metered; with more, only the first two are read per frame.
         _channels = Math.Clamp(channels, 1, 2);
+        _stride = Math.Max(channels, 1);
         _filter = new KWeightingFilter(sampleRate, _channels);
         // Ring holds one energy value per frame for 400 ms, e.g. 19200 slots at 48 kHz.
         _ring = new double[Math.Max(1, (int)(sampleRate * 0.4))];
@@ -37,7 +39,7 @@ public sealed class LiveMeter
     {
         lock (_gate)
         {
-            for (int index = 0; index + _channels <= interleaved.Length; index += _channels)
+            for (int index = 0; index + _stride <= interleaved.Length; index += _stride)
             {
                 double blockEnergy = 0;
                 for (int channel = 0; channel < _channels; channel++)

@@ -124,7 +124,7 @@ internal sealed class SpectrumAnalyzer
         string hz = (frequency / 1000.0).ToString("0.0", CultureInfo.GetCultureInfo("sr-Latn-RS"));
         // Lossy suspicion needs a sharp cut, a lossless container and a cut at or above 10 kHz.
         if (sharp && losslessContainer && frequency >= 10000)
-            return new(frequency, AudioBandwidthStatus.LossySuspect, $"oštar rez na {hz} kHz u fajlu bez gubitaka — sadržaj je verovatno ranije bio gubitnički kodiran (sumnja, ne dokaz)");
+            return new(frequency, AudioBandwidthStatus.LossySuspect, $"oštar rez na {hz} kHz u fajlu bez gubitaka — sadržaj je verovatno ranije bio gubitnički kodiran (sumnja, ne dokaz)") { Sharp = sharp };
 
         return new(frequency, AudioBandwidthStatus.Limited, sharp ? $"oštar rez na {hz} kHz (uobičajeno za gubitničko kodiranje)" : $"sadržaj postepeno opada do {hz} kHz (npr. stariji ili tamniji snimak)") { Sharp = sharp };
     }

@@ -182,7 +182,13 @@ namespace Calrenia.DN.Audio.Leveling;
                 silence = (float)Math.Pow(10, (SilenceDbfs + Math.Max(0, level?.GainDb ?? 0)) / 20);
 
                 // Nova verzija se meri isto kao pri obradi, a usput se poredi sa originalom: ostatak mora da zvuči isto, a odsečeni delovi moraju biti tišina.
-                using (var same = new SameSoundReader(new AudioDecoder().Open(working), new AudioDecoder().Open(work.Path), startFrames, silence, SameSound))
+                var fresh = new AudioDecoder().Open(working);
+                IPcmReader original;
+                // The new version's reader is given back when the original can't be opened, so the
+                // temporary file can still be deleted below.
+                try { original = new AudioDecoder().Open(work.Path); }
+                catch { fresh.Dispose(); throw; }
+                using (var same = new SameSoundReader(fresh, original, startFrames, silence, SameSound))
                 {
                     remeasured = SongAnalyzer.AnalyzeAndRate(same, work.SongId, 0, 0, extension, work.Bitrate, cancellationToken);
                     // This must run after the analysis has read the whole new version, so the tail

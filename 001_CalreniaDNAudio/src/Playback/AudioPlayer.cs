@@ -67,9 +67,12 @@ internal sealed class AudioPlayer(IAudioDecoder decoder, Func<IAudioOutput> outp
         get => _volume;
         set
         {
-            // Values outside 0..1 are clamped, so 1.5 is stored as 1 and -0.2 as 0.
-            _volume = Math.Clamp(value, 0f, 1f);
-            if (_source is { } source) source.Volume = _volume;
+            lock (_gate)
+            {
+                // Values outside 0..1 are clamped, so 1.5 is stored as 1 and -0.2 as 0.
+                _volume = Math.Clamp(value, 0f, 1f);
+                if (_source is { } source) source.Volume = _volume;
+            }
             Raise();
         }
     }
@@ -79,8 +82,11 @@ internal sealed class AudioPlayer(IAudioDecoder decoder, Func<IAudioOutput> outp
         get => _muted;
         set
         {
-            _muted = value;
-            if (_source is { } source) source.IsMuted = value;
+            lock (_gate)
+            {
+                _muted = value;
+                if (_source is { } source) source.IsMuted = value;
+            }
             Raise();
         }
     }
@@ -207,9 +213,9 @@ internal sealed class AudioPlayer(IAudioDecoder decoder, Func<IAudioOutput> outp
             // The output is dropped rather than paused, so queued device buffers are discarded and
             // the next Play starts a fresh feed.
             ReleaseOutputLocked();
-            TrySeekLocked(TimeSpan.Zero);
+            // A failed rewind keeps the Error state it set.
+            if (TrySeekLocked(TimeSpan.Zero)) State = AudioPlayerState.Stopped;
             Base = TimeSpan.Zero;
-            State = AudioPlayerState.Stopped;
         }
         Raise();
     }
@@ -228,9 +234,10 @@ internal sealed class AudioPlayer(IAudioDecoder decoder, Func<IAudioOutput> outp
             // The output is torn down so no queued audio from the old position plays after the
             // seek.
             ReleaseOutputLocked();
-            // On failure TrySeekLocked has already set Error; the output stays released.
-            if (!TrySeekLocked(target)) return;
-            Base = target;
+            // On failure TrySeekLocked has already set Error; the output stays released and
+            // StateChanged is still raised.
+            if (TrySeekLocked(target)) Base = target;
+            else wasPlaying = false;
 
             // Away from the start, a stopped track reads as paused.
             if (State == AudioPlayerState.Stopped && target > TimeSpan.Zero) State = AudioPlayerState.Paused;
@@ -313,10 +320,9 @@ internal sealed class AudioPlayer(IAudioDecoder decoder, Func<IAudioOutput> outp
             }
             else
             {
-                // Natural end of the track.
-                TrySeekLocked(TimeSpan.Zero);
+                // Natural end of the track; a failed rewind keeps the Error state it set.
+                if (TrySeekLocked(TimeSpan.Zero)) State = AudioPlayerState.Stopped;
                 Base = TimeSpan.Zero;
-                State = AudioPlayerState.Stopped;
                 ended = true;
             }
         }

@@ -103,10 +103,14 @@ internal static unsafe class MediaFoundationInterop {
     internal static readonly StrategyBasedComWrappers Com = new();
 
     internal static void Startup() {
-        // MFStartup runs at most once per process, even with readers created concurrently. It is
-        // never paired with a shutdown here.
-        if(System.Threading.Interlocked.CompareExchange(ref _startup, 1, 0) == 0) {
-            Check(MFStartup(MF_VERSION, MFSTARTUP_FULL));
+        // MFStartup succeeds at most once per process, even with readers created concurrently: a
+        // second caller waits for the first, and a failed call is tried again. It is never paired
+        // with a shutdown here.
+        lock(_startupGate) {
+            if(_startup == 0) {
+                Check(MFStartup(MF_VERSION, MFSTARTUP_FULL));
+                _startup = 1;
+            }
         }
     }
 
@@ -129,4 +133,5 @@ internal static unsafe class MediaFoundationInterop {
     internal static extern int PropVariantClear(nint prop);
 
     private static int _startup;
+    private static readonly object _startupGate = new();
 }

@@ -34,7 +34,7 @@ public sealed class DuplicateStore
             """;
         // Measurements of any other version are treated like missing ones, so files measured under
         // it drop out of the candidates until measured again.
-        command.Parameters.AddWithValue("$v", 3);
+        command.Parameters.AddWithValue("$v", Measurement.CurrentVersion);
 
         using var reader = command.ExecuteReader();
         var songs = new List<DupSong>();
@@ -97,9 +97,9 @@ public sealed class DuplicateStore
         using var command = connection.CreateCommand();
         command.CommandText =
             "SELECT a, b, a_size, a_modified, b_size, b_modified, relation, ber, offset_frames, coverage, evidence FROM pair WHERE rules = $r;";
-        // Only verdicts saved under rules 2 are read; SavePairs always writes 2, so rows from
-        // other rules are ignored here and replaced on the next save of that pair.
-        command.Parameters.AddWithValue("$r", 2);
+        // Only verdicts saved under the current rules are read; SavePairs always writes them, so
+        // rows from other rules are ignored here and replaced on the next save of that pair.
+        command.Parameters.AddWithValue("$r", FingerprintMatcher.RulesVersion);
 
         using var reader = command.ExecuteReader();
         var pairs = new List<PairResult>();
@@ -157,7 +157,7 @@ public sealed class DuplicateStore
             // Order must match the parameter names added above, since values are assigned by
             // position; the sizes and times stored are those of the files as passed in, which is
             // what Pairs later checks against.
-            object?[] values = [pair.A, pair.B, a.Size, a.Modified, b.Size, b.Modified, 2,
+            object?[] values = [pair.A, pair.B, a.Size, a.Modified, b.Size, b.Modified, FingerprintMatcher.RulesVersion,
                 (int)pair.Relation, pair.BitErrorRate, pair.OffsetFrames, pair.Coverage, pair.Evidence];
             // A null bit error rate is stored as NULL, not skipped, so an update clears any
             // earlier value.

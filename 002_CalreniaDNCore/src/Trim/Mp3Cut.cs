@@ -91,9 +91,8 @@ internal static class Mp3Cut
         foreach (var source in kept)
         {
             var frame = source with { Offset = source.Offset + shift };
-            // The main data begin field is 9 bits wide when the version field is 0 and 8 bits
-            // otherwise.
-            if (Bits.Read(file, frame.SideInfoOffset, 0, frame.Header.Version == 0 ? 9 : 8) > leftB)
+            // The main data begin field is 9 bits wide for MPEG-1 and 8 bits otherwise.
+            if (Bits.Read(file, frame.SideInfoOffset, 0, frame.Header.Version == MpegVersion.Mpeg1 ? 9 : 8) > leftB)
             {
                 // CRC pokriva i side info, pa se posle brisanja preračunava — inače dekoder odbacuje okvir kao pokvaren.
                 var oldCrc = frame.Header.Protected ? Crc16.Frame(file, frame) : (ushort)0;

@@ -361,19 +361,19 @@ internal sealed class Probe
 			// Example: start 100 and count 1000 put the 50% window's center at frame 600 and its
 			// compared frames at 568..631.
 			int center = start + (int)(Places[n] * count);
-			int match = center - Length / 2;
+			int first = center - Length / 2;
 			// A window is skipped unless the full Search margin fits inside the frames on both
 			// sides. This keeps every shifted read in Best inside the copied slice.
-			if (match - Search < 0 || match + Length + Search > fingerprint.Frames)
+			if (first - Search < 0 || first + Length + Search > fingerprint.Frames)
 				continue;
 			int active = 0;
-			for (int i = match; i < match + Length; i++)
+			for (int i = first; i < first + Length; i++)
 				active += !fingerprint.Silent[i] ? 1 : 0;
 			// At least 70% of the Length frames must be non-silent, which means 45 of 64. Mostly
 			// silent windows would match each other too easily.
 			if (active < Length * 0.7)
 				continue;
-			windows[n] = fingerprint.Codes[(match - Search)..(match + Length + Search)];
+			windows[n] = fingerprint.Codes[(first - Search)..(first + Length + Search)];
 		}
 
 		return new Probe((int)AudioFingerprint.FrameTime(count).TotalMilliseconds, windows);

@@ -55,19 +55,19 @@ public sealed class DuplicateStore
                 Bits: Int(10),
                 Channels: Int(11),
                 DurationMs: reader.GetInt32(12),
-                Score: ScoreValue(13),
+                Score: Real(13),
                 Problems: Text(14),
-                BandwidthHz: ScoreValue(15),
+                BandwidthHz: Real(15),
                 Bandwidth: (BandwidthKind)reader.GetInt32(16),
-                IntegratedLufs: ScoreValue(17),
-                TruePeakDbtp: ScoreValue(18),
+                IntegratedLufs: Real(17),
+                TruePeakDbtp: Real(18),
                 LeadingMs: reader.GetInt32(19),
                 TrailingMs: reader.GetInt32(20)));
 
             // Nullable readers for columns that may be NULL; the duration, bandwidth kind and
             // silence columns are read directly and so must never be NULL in a matching row.
             int? Int(int i) => reader.IsDBNull(i) ? null : reader.GetInt32(i);
-            double? ScoreValue(int i) => reader.IsDBNull(i) ? null : reader.GetDouble(i);
+            double? Real(int i) => reader.IsDBNull(i) ? null : reader.GetDouble(i);
             string? Text(int i) => reader.IsDBNull(i) ? null : reader.GetString(i);
         }
 

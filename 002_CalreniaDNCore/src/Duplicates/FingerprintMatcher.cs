@@ -173,16 +173,16 @@ public static class FingerprintMatcher
         => (Math.Clamp(1 - ber, 0, 1)).ToString("P0", Serbian);
 
     /// <summary>A whole-song match with meaningful sound present in only one recording isn't "the same but shorter" — such a pair is left to the reviewer.</summary>
-    private static FingerprintMatch Same(Alignment g, double coverage, AudioFingerprint a, AudioFingerprint b)
+    private static FingerprintMatch Same(Alignment alignment, double coverage, AudioFingerprint a, AudioFingerprint b)
     {
         // Extra sound is the longer song's non-silent frames that the alignment left uncompared.
         // For example, 1000 non-silent frames with 600 compared gives 400 frames, or about 18.6 s
         // at 21.5 frames per second, which exceeds the 12 s limit.
-        double extraSeconds = (Math.Max(a.NonSilent, b.NonSilent) - g.Count) / AudioFingerprint.FramesPerSecond;
+        double extraSeconds = (Math.Max(a.NonSilent, b.NonSilent) - alignment.Count) / AudioFingerprint.FramesPerSecond;
         if (extraSeconds > MaxExtraSoundSeconds)
-            return new FingerprintMatch(RecordingRelation.ProbablySame, g.Ber, g.Offset, coverage,
-                string.Create(Serbian, $"Isti zvuk gde se preklapaju (podudarnost {Percent(g.Ber)}), ali jedna verzija ima oko {extraSeconds:0} s zvuka više — možda produžena ili mnogo kraća verzija (ili je drugoj odsečen deo). Preslušaj i potvrdi."));
-        return new FingerprintMatch(RecordingRelation.SameRecording, g.Ber, g.Offset, coverage, SameEvidence(g.Ber, coverage, a, b));
+            return new FingerprintMatch(RecordingRelation.ProbablySame, alignment.Ber, alignment.Offset, coverage,
+                string.Create(Serbian, $"Isti zvuk gde se preklapaju (podudarnost {Percent(alignment.Ber)}), ali jedna verzija ima oko {extraSeconds:0} s zvuka više — možda produžena ili mnogo kraća verzija (ili je drugoj odsečen deo). Preslušaj i potvrdi."));
+        return new FingerprintMatch(RecordingRelation.SameRecording, alignment.Ber, alignment.Offset, coverage, SameEvidence(alignment.Ber, coverage, a, b));
     }
 
     /// <summary>Evidence text for a same-recording result, noting a length difference of more than 2 s.</summary>

@@ -75,18 +75,18 @@ public static class Groups
             }
 
             var ids = new List<long> { start };
-            var stack = new Queue<long>([start]);
+            var queue = new Queue<long>([start]);
 
-            while (stack.Count > 0)
+            while (queue.Count > 0)
             {
                 // Every id in the walk was added to the graph with at least one edge, so this
                 // lookup cannot miss.
-                foreach (var id in graph[stack.Dequeue()])
+                foreach (var id in graph[queue.Dequeue()])
                 {
                     if (placed.Add(id))
                     {
                         ids.Add(id);
-                        stack.Enqueue(id);
+                        queue.Enqueue(id);
                     }
                 }
             }
@@ -95,7 +95,7 @@ public static class Groups
             var best = Best(members, identity, options);
 
             // The recording that stays comes first.
-            var kept = new List<GroupMember>
+            var listed = new List<GroupMember>
             {
                 new(best, Decision.Keep, null, 0, KeepWhy(best), identity[best.Id].Kinds),
             };
@@ -128,11 +128,11 @@ public static class Groups
                     _ => (Decision.Check, pair.Evidence),
                 };
 
-                kept.Add(new(song, decision, pair.Similarity, offset, why, identity[song.Id].Kinds));
+                listed.Add(new(song, decision, pair.Similarity, offset, why, identity[song.Id].Kinds));
             }
 
             // The group id is its smallest member id, the same as the start of the walk.
-            groups.Add(new(ids.Min(), kept));
+            groups.Add(new(ids.Min(), listed));
         }
 
         // Groups are sorted by title for display; the id breaks ties so equal titles keep a fixed

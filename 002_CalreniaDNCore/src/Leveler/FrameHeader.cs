@@ -44,11 +44,11 @@ internal readonly record struct FrameHeader(
     {
         get
         {
-            var rate = Version == MpegVersion.Mpeg1 ? 144 : 72;
+            var factor = Version == MpegVersion.Mpeg1 ? 144 : 72;
             var kbps = Version == MpegVersion.Mpeg1 ? Mpeg1Layer3[BitrateIndex] : Mpeg2Layer3[BitrateIndex];
             // 144 for MPEG-1 and 72 otherwise, e.g. 144·128000/44100 = 417 bytes, plus one padding
             // byte. Free-format index 0 gives 0 here.
-            return rate * kbps * 1000 / SampleRate + (Padding ? 1 : 0);
+            return factor * kbps * 1000 / SampleRate + (Padding ? 1 : 0);
         }
     }
 

@@ -65,7 +65,7 @@ public sealed class LibraryScanner
             // a known one is not counted as lost.
             var seen  = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             var dirty = new List<FoundFile>();
-            var show  = new List<long>();
+            var returned = new List<long>();
 
             foreach (var file in AudioFiles.Under(folder.Path))
             {
@@ -85,7 +85,7 @@ public sealed class LibraryScanner
                     dirty.Add(file);
                     changed++;
                 }
-                else if (!had.Present) show.Add(had.Id);
+                else if (!had.Present) returned.Add(had.Id);
                 else unchanged++;
             }
 
@@ -108,10 +108,10 @@ public sealed class LibraryScanner
                 _store.SetPresent(lost, false);
                 gone += lost.Count;
             }
-            if (show.Count > 0)
+            if (returned.Count > 0)
             {
-                _store.SetPresent(show, true);
-                back += show.Count;
+                _store.SetPresent(returned, true);
+                back += returned.Count;
             }
             plans.Add((folder, dirty));
         }

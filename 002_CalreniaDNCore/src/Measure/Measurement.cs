@@ -30,14 +30,14 @@ public sealed record Measurement(
         double factor = Math.Pow(10, gainDb / 20);
         // Null and non-finite levels such as negative infinity for digital silence pass through
         // unchanged, since adding a gain to them would mean nothing.
-        double? mn(double? db) { return db is { } level && double.IsFinite(level) ? level + gainDb : db; }
+        double? Shift(double? db) { return db is { } level && double.IsFinite(level) ? level + gainDb : db; }
         // RangeLu, clip counts and dropouts stay as measured because a uniform gain leaves them
         // alone; only absolute levels and the peak graph move.
         return this with {
             Size = size, Modified = modified,
-            SilenceStale = SilenceStale || gainDb != 0, IntegratedLufs = mn(IntegratedLufs),
-            TruePeakDbtp = mn(TruePeakDbtp), SamplePeakDbfs = mn(SamplePeakDbfs), MaxMomentaryLufs = mn(MaxMomentaryLufs),
-            LeftDbfs = mn(LeftDbfs), RightDbfs = mn(RightDbfs), NoiseFloorDbfs = mn(NoiseFloorDbfs),
+            SilenceStale = SilenceStale || gainDb != 0, IntegratedLufs = Shift(IntegratedLufs),
+            TruePeakDbtp = Shift(TruePeakDbtp), SamplePeakDbfs = Shift(SamplePeakDbfs), MaxMomentaryLufs = Shift(MaxMomentaryLufs),
+            LeftDbfs = Shift(LeftDbfs), RightDbfs = Shift(RightDbfs), NoiseFloorDbfs = Shift(NoiseFloorDbfs),
             Peaks = [.. Peaks.Select(p => (byte)Math.Clamp(Math.Round(p * factor), 0, 255))]
         };
     }

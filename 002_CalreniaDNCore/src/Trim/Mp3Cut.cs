@@ -50,9 +50,9 @@ internal static class Mp3Cut
         var keepEnd = tail > 0 ? layout.Frames[^tail].Offset : layout.AudioEnd;
 
         // Ono što stoji posle zvuka (npr. ID3v1) prenosi se nepromenjeno.
-        var removedBytes = data.Length - layout.AudioEnd;
+        var trailingBytes = data.Length - layout.AudioEnd;
         // Output size is the prefix, plus the kept frames, plus whatever follows AudioEnd.
-        var output = new byte[firstOffset + (keepEnd - keepStart) + removedBytes];
+        var output = new byte[firstOffset + (keepEnd - keepStart) + trailingBytes];
 
         data[..firstOffset].CopyTo(output);
         data.Slice(keepStart, keepEnd - keepStart).CopyTo(output.AsSpan(firstOffset));
@@ -87,12 +87,12 @@ internal static class Mp3Cut
     {
         // Main-data bytes available from kept frames seen so far; a back-pointer no larger than
         // this stays inside the kept audio.
-        int leftB = 0;
+        int available = 0;
         foreach (var source in kept)
         {
             var frame = source with { Offset = source.Offset + shift };
             // The main data begin field is 9 bits wide for MPEG-1 and 8 bits otherwise.
-            if (Bits.Read(file, frame.SideInfoOffset, 0, frame.Header.Version == MpegVersion.Mpeg1 ? 9 : 8) > leftB)
+            if (Bits.Read(file, frame.SideInfoOffset, 0, frame.Header.Version == MpegVersion.Mpeg1 ? 9 : 8) > available)
             {
                 // CRC pokriva i side info, pa se posle brisanja preračunava — inače dekoder odbacuje okvir kao pokvaren.
                 var oldCrc = frame.Header.Protected ? Crc16.Frame(file, frame) : (ushort)0;
@@ -108,10 +108,10 @@ internal static class Mp3Cut
                 }
             }
 
-            leftB += frame.End - frame.SideInfoOffset - frame.Header.SideInfoLength;
+            available += frame.End - frame.SideInfoOffset - frame.Header.SideInfoLength;
             // Once 511 bytes are available, no later back-pointer can reach a removed frame, so
             // the walk stops.
-            if (leftB >= 511)
+            if (available >= 511)
             {
                 return;
             }

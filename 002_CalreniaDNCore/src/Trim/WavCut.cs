@@ -18,8 +18,8 @@ internal static class WavCut
             throw new InvalidDataException("Posle sečenja ne bi ostalo ništa od pesme — fajl se ne menja.");
         }
 
-        // Bytes of audio that remain after the cut, not a start offset.
-        int startBytes = (int)((frameCount - startFrames - endFrames) * frameBytes);
+        // Bytes of audio that remain after the cut.
+        int keptBytes = (int)((frameCount - startFrames - endFrames) * frameBytes);
         int from = layout.DataOffset + (int)(startFrames * frameBytes);
 
         // Blokovi koji stoje posle audio-podataka prenose se nepromenjeni.
@@ -30,14 +30,14 @@ internal static class WavCut
 
         // An odd-sized data chunk gets one zero pad byte so the following chunks stay
         // word-aligned.
-        int pad = startBytes & 1;
-        byte[] output = new byte[layout.DataOffset + startBytes + pad + (file.Length - trailFrom)];
+        int pad = keptBytes & 1;
+        byte[] output = new byte[layout.DataOffset + keptBytes + pad + (file.Length - trailFrom)];
 
         file[..layout.DataOffset].CopyTo(output);
-        file.Slice(from, startBytes).CopyTo(output.AsSpan(layout.DataOffset));
-        file[trailFrom..].CopyTo(output.AsSpan(layout.DataOffset + startBytes + pad));
+        file.Slice(from, keptBytes).CopyTo(output.AsSpan(layout.DataOffset));
+        file[trailFrom..].CopyTo(output.AsSpan(layout.DataOffset + keptBytes + pad));
 
-        BinaryPrimitives.WriteUInt32LittleEndian(output.AsSpan(layout.DataOffset - 4, 4), (uint)startBytes);
+        BinaryPrimitives.WriteUInt32LittleEndian(output.AsSpan(layout.DataOffset - 4, 4), (uint)keptBytes);
         // The RIFF size covers everything after the first 8 bytes.
         BinaryPrimitives.WriteUInt32LittleEndian(output.AsSpan(4, 4), (uint)(output.Length - 8));
 

@@ -12,7 +12,7 @@ public sealed class AudioFingerprint
         Codes = codes;
         Silent = silent;
         DecodedDuration = decodedDuration;
-        this.NonSilent = silent.Count(s => !s);
+        NonSilent = silent.Count(s => !s);
     }
 
     public uint[] Codes { get; }

@@ -63,12 +63,11 @@ public sealed record DupSong(
         {
             // The pattern below also rejects a null tag, so a record built with a null artist or
             // title still falls back to the file name and does not show an empty side.
-            string artist = Artist, title = Title;
             // Both tags must be non-empty. With one missing, the file name is used, so an artist
             // tag with no title and a path ending "Song.mp3" lists as "Song". The separator is an
             // en dash, not a hyphen, so code that matches or splits these names must use the same
             // character.
-            return artist is { Length: > 0 } && title is { Length: > 0 } ? $"{artist} – {title}" : System.IO.Path.GetFileNameWithoutExtension(Path);
+            return Artist is { Length: > 0 } && Title is { Length: > 0 } ? $"{Artist} – {Title}" : System.IO.Path.GetFileNameWithoutExtension(Path);
         }
     }
 

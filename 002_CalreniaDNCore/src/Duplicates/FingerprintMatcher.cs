@@ -70,11 +70,10 @@ public static class FingerprintMatcher
         //    stretch and the offset stability are bounded too, so a different
         //    song that merely resembles the beginning is never called the same.
         var direct = AlignAround(a, b, -MaxShift, MaxShift);
-        if (direct is not null)
+        if (direct is { } winner)
         {
             // The alignment has already re-scored its coarse winners with the
             // full stride-1 comparison, so the winner is judged as it stands.
-            var winner = direct;
             // Coverage is measured against the shorter song's non-silent frames, not its total
             // length, so silence does not lower it.
             double coverage = (double)winner.Count / shortFrames;

@@ -16,7 +16,7 @@ public enum RecordingRelation
 }
 
 /// <summary>
-/// The values are distinct bits, so one snimak can carry several kinds at once, such as Live |
+/// The values are distinct bits, so one recording can carry several kinds at once, such as Live |
 /// Remaster.
 /// </summary>
 [System.Flags]

@@ -8,7 +8,7 @@ namespace Calrenia.DN.Core.Leveler;
 /// </summary>
 public sealed record LevelRecord(
     long SongId,
-    string Method,                       // LevelMethod kao tekst
+    string Method,                       // "mp3" or "exact"
     int Steps,                           // mp3gain koraci; 0 za FLAC/WAV
     string? Floors,
     double GainDb,

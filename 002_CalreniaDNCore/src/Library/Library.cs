@@ -1,9 +1,9 @@
 namespace Calrenia.DN.Core.Library;
 
-/// <summary>Een map die het programma doorzoekt om de bibliotheek op te bouwen.</summary>
+/// <summary>A folder the program searches to build the library.</summary>
 public sealed record LibraryFolder(long Id, string Path, DateTimeOffset? CheckedUtc);
 
-/// <summary>Een geluidsbestand zoals de bibliotheek het kent: met pad, tags en duur tegelijk.</summary>
+/// <summary>A sound file as the library knows it: its path, tags and duration together.</summary>
 public sealed record Song(
     long Id, long FolderId, string Path,
     long Size, long Modified, bool Present,
@@ -12,7 +12,7 @@ public sealed record Song(
     string? Artist, string? Title, string? Album, int? Year, string? Genre,
     string? ReadError)
 {
-    /// <summary>De bestandsnaam zoals hij in het scherm gebruikt kan worden.</summary>
+    /// <summary>The file name as it can be shown on screen.</summary>
     public string FileName => System.IO.Path.GetFileName(Path);
 }
 

@@ -3,13 +3,13 @@ using Calrenia.DN.Core.Common;
 namespace Calrenia.DN.Core.Library;
 
 /// <summary>
-/// Ophaalt wat op schijf staat en werkt de bibliotheek erop bij. Het vergelijk op grootte en
-/// wijzig-tijd: is niets veranderd,  raak dan het bestand niet eens aan.
+/// Reads what is on disk and brings the library up to date with it. It compares size and
+/// modified time: when nothing changed, the file is not even opened.
 /// </summary>
 public sealed class LibraryScanner
 {
-    // Tags en duur worden in deze stukken gelezen en opgeslagen.
     private readonly LibraryStore _store;
+    // Tags and duration are read and saved in chunks of this many files.
     private const int Batch = 200;
     private readonly Func<string, SongInfo> _read;
 
@@ -21,27 +21,26 @@ public sealed class LibraryScanner
     }
 
     /// <summary>
-    /// Boven dit deel van het totaal gaan ontbrekende bestanden niet opeens weg. Een
-    /// map op een net schijf die er niet (op tijd) is geeft als antwoord 'geen bestanden', en
-    /// dan zou dit anders de hele bibliotheek uitvegen.
+    /// Above this share of the total, missing files are not dropped all at once. A folder on a
+    /// network drive that is not there (in time) answers 'no files', and that would otherwise
+    /// wipe out the whole library.
     /// </summary>
     internal const double MassShare = 0.5;
 
-    /// <summary>Hieronder telt dit niet; er zijn maps met net die paar liedjes.</summary>
+    /// <summary>Below this it does not count; some folders hold only those few songs.</summary>
     internal const int MassMinimum = 50;
 
     public async Task<ScanResult> ScanAsync(
         IProgress<ScanProgress>? progress = null,
         CancellationToken cancellationToken = default)
     {
-        // Eerst per map vaststellen wat ter plekke komt te staan: ervan af, eraan, gelijk of
-        // gewijzigd. Wat er niet meer staat, gaat niet meteen weg als het een groot deel 
-        // van de map is.
+        // First settle per folder what is there: gone, new, the same or changed. What is no
+        // longer there does not go at once when it is a large part of the folder.
         var unavailable  = new List<string>();
         var notRemoved   = new List<(string Path, int Owned)>();
         var found        = 0;
 
-        // Bestanden die wel een onderzoek vragen, achteraan; de rest weet het al.
+        // The files that do need reading, for later; the rest is known already.
         var plans = new List<(LibraryFolder Folder, List<FoundFile> Dirty)>();
 
         var gone = 0;
@@ -89,13 +88,13 @@ public sealed class LibraryScanner
                 else unchanged++;
             }
 
-            // Eerder gevonden bestanden die er nu niet meer staan.
+            // Files found before that are no longer there.
             var lost = known
                 .Where(k => k.Value.Present && !seen.Contains(k.Key))
                 .Select(k => k.Value.Id)
                 .ToList();
 
-            // Niets ervan weg als dit meer dan de helft van deze map is.
+            // None of them goes when this is more than half of the folder.
             var owned = known.Count(k => k.Value.Present);
             // Nothing is marked absent when at least MassMinimum files and more than MassShare of
             // the present ones vanish together. With 120 present and 70 lost, 70 >= 50 and 70 >
@@ -129,8 +128,8 @@ public sealed class LibraryScanner
             {
                 cancellationToken.ThrowIfCancellationRequested();
 
-                // Tags en duur lezen is waar een scan zijn tijd aan besteedt over vele
-                // bestanden; daarom vier tegelijk.
+                // Reading tags and duration is where a scan of many files spends its time;
+                // hence four at once.
                 var read = new (FoundFile File, SongInfo Info)[chunk.Length];
                 // At most four reads run at once. Each one writes only its own slot of read, so no
                 // lock is needed.
@@ -149,7 +148,7 @@ public sealed class LibraryScanner
                 progress?.Report(new ScanProgress(ScanPhase.Reading, found, done, total, chunk[^1].Path,
                     eta.Observe(done, total)));
             }
-            // Pas na wat hoort: zo blijft 'niet aangeraakt' hetzelfde als 'niet klaar'.
+            // Only after all it holds: so 'not touched' stays the same as 'not finished'.
             _store.MarkChecked(folder.Id);
         }
         progress?.Report(new ScanProgress(ScanPhase.Done, found, done, total, null, TimeSpan.Zero));

@@ -4,7 +4,7 @@ using Calrenia.DN.Core.Leveler;
 
 namespace Calrenia.DN.Core.Trim;
 
-/// <summary>Sečenje MP3 fajla — <c>SPECIFIKACIJA §11</c>, najteži korak.</summary>
+/// <summary>Sečenje MP3 fajla.</summary>
 internal static class Mp3Cut
 {
     /// <summary>Koliko uzoraka ima jedan okvir.</summary>
@@ -68,8 +68,7 @@ internal static class Mp3Cut
 
         if (layout.InfoFrame is { } infoFrame)
         {
-            var offset = Mp3Parser.InfoTagOffset(data, infoFrame);
-            if (offset is > 0 and var xing)
+            if (Mp3Parser.InfoTagOffset(data, infoFrame) is > 0 and var xing)
             {
                 // The last argument counts every removed audio byte, head and tail together.
                 UpdateInfo(output, layout, xing, head, tail, keepStart, keepStart - firstOffset + (layout.AudioEnd - keepEnd));

@@ -144,7 +144,7 @@ internal sealed class FingerprintBuilder
             Array.Copy(_energy, _previous, Bands);
             _hasPrevious = true;
             // Hop is 2048/8 = 256 samples, about 46 ms at 5512.5 Hz.
-            _nextFrameStart += FrameSize / 8;
+            _nextFrameStart += AudioFingerprint.Hop;
         }
 
         // Keep whatever the next frame still needs and no more.
@@ -164,7 +164,7 @@ internal sealed class FingerprintBuilder
     /// </summary>
     private static (int Low, int Upper)[] CreateBands()
     {
-        const double Rate = 5512.5, Grid = Rate / FrameSize;
+        const double Grid = Resampler.OutputRate / FrameSize;
         var bands = new (int Low, int Upper)[Bands];
         for (var band = 0; band < Bands; band++)
         {

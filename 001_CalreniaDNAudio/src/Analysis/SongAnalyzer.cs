@@ -90,9 +90,9 @@ public static class SongAnalyzer
                     if (abs_v > frame_peak) frame_peak = abs_v;
                     if (c < square.Length) square[c] += (double)v * v;
 
-                    if (abs_v >= 0.9999f)
+                    if (abs_v >= LevelMeter.FullScale)
                     {
-                        if (++full[c] >= 3) mark |= WaveMark.Clip;
+                        if (++full[c] >= LevelMeter.MinClipRun) mark |= WaveMark.Clip;
                     }
                     else
                         full[c] = 0;
@@ -103,7 +103,7 @@ public static class SongAnalyzer
                     // clipping.
                     if (frames >= 3 && Math.Abs(mid - (near[c] + v) / 2) > ClickJump
                         && Math.Abs(near[c] - v) < ClickSmooth && Math.Abs(ago[c] - near[c]) < ClickSmooth
-                        && Math.Abs(mid) < 0.9999f)
+                        && Math.Abs(mid) < LevelMeter.FullScale)
                     {
                         // Hits within 1/20 s of the last one count as the same click, so a burst
                         // of flagged samples adds one.
@@ -196,7 +196,7 @@ public static class SongAnalyzer
 
         // The reported true peak never falls below the sample peak.
         return new Measurement(
-            songId, size, modified, 3,
+            songId, size, modified, Measurement.CurrentVersion,
             (int)Math.Round(1000.0 * frames / rate), rate, channels,
             integrated, lra, LinearToDecibels(Math.Max(truePeak.Peak, level.SamplePeak)),
             LinearToDecibels(level.SamplePeak), loudness.MaxMomentary(), level.ClipEvents, level.ClippedSamples, dropoutRanges.Count,
@@ -238,7 +238,7 @@ public static class SongAnalyzer
     // Talas se svodi na najviše 800 stubaca; svaki nosi maksimum i sve oznake svojih isečaka.
     internal static (byte[] Heights, byte[] Marks) Reduce(List<float> peaks, List<WaveMark> marks)
     {
-        var columns = Math.Min(800, peaks.Count);
+        var columns = Math.Min(Measurement.Points, peaks.Count);
         var heights = new byte[columns]; var includes = new byte[columns];
         for (int i = 0; i < columns; i++)
         {

@@ -141,10 +141,10 @@ public sealed class Leveler
         }
         else
         {
-            _levels.Save(new LevelRecord(work.SongId, "mp3", steps, Mp3Gain.FormatFloors(floors), steps * 1.505149978319906, work.Preset, sha, original.Length, null, DateTimeOffset.UtcNow));
+            _levels.Save(new LevelRecord(work.SongId, "mp3", steps, Mp3Gain.FormatFloors(floors), steps * LevelPlanner.StepDb, work.Preset, sha, original.Length, null, DateTimeOffset.UtcNow));
             Replace(work, output, written => Mp3Gain.Verify(original, written, steps, null));
         }
-        Remeasured(work, measured, steps * 1.505149978319906 - (record?.GainDb ?? 0));
+        Remeasured(work, measured, steps * LevelPlanner.StepDb - (record?.GainDb ?? 0));
     }
 
     /// <summary>

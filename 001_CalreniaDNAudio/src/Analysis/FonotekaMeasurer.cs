@@ -33,7 +33,7 @@ public sealed class FonotekaMeasurer
     public void Resume() => _running.Set();
 
     public async Task<(int Done, int Failed)> MeasureAsync(
-        IReadOnlyList<(long Id, string Path, long Size, long Mtime, int? Peak)> songs,
+        IReadOnlyList<(long Id, string Path, long Size, long Modified, int? BitrateKbps)> songs,
         IProgress<MeasureProgress>? progress,
         CancellationToken cancellationToken,
         int parallel = 2)
@@ -69,8 +69,8 @@ public sealed class FonotekaMeasurer
             {
                 using var reader = new AudioDecoder().Open(song.Path);
                 measurement = SongAnalyzer.AnalyzeAndRate(
-                    reader, song.Id, song.Size, song.Mtime,
-                    Path.GetExtension(song.Path), song.Peak, ct);
+                    reader, song.Id, song.Size, song.Modified,
+                    Path.GetExtension(song.Path), song.BitrateKbps, ct);
             }
             catch (Exception ex) when (ex is AudioDecodeException
                                        or IOException
@@ -82,7 +82,7 @@ public sealed class FonotekaMeasurer
                 // A song this decoder refuses still closes out with a
                 // score, so the user can delete it instead of being stuck.
                 measurement = Measurement.Failed(
-                        song.Id, song.Size, song.Mtime, ex.Message)
+                        song.Id, song.Size, song.Modified, ex.Message)
                     with
                     { Score = 0, Problems = "Pesma ne može da se dekodira: " + ex.Message };
             }

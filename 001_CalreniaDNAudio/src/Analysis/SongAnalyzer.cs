@@ -59,13 +59,13 @@ public static class SongAnalyzer
         double? Rms(int c) => c < square.Length && square[c] > 0
             ? 10 * Math.Log10(square[c] / frames) : null;
 
-        int quietFrames = 0; long quietStart = 0; float before = 0; long before_at = -1;
+        int quietFrames = 0; long quietStart = 0; float before = 0; long beforeAt = -1;
         var dropoutRanges = new List<(long Start, long End)>();
 
         // Tri poslednja uzorka po kanalu: usamljen skok između dva mirna suseda je klik.
         var ago = new float[channels]; var near = new float[channels]; var value = new float[channels];
         // Starts one second in the past so the first click is always counted.
-        int clicks = 0; long click_until = -rate;
+        int clicks = 0; long clickUntil = -rate;
 
         var buffer = new float[BufferFrames * channels];
         int read;
@@ -82,15 +82,15 @@ public static class SongAnalyzer
 
             for (int i = 0; i < samples.Length / channels; i++)
             {
-                float frame_peak = 0;
+                float framePeak = 0;
                 for (int c = 0; c < channels; c++)
                 {
                     float v = samples[i * channels + c];
-                    float abs_v = Math.Abs(v);
-                    if (abs_v > frame_peak) frame_peak = abs_v;
+                    float magnitude = Math.Abs(v);
+                    if (magnitude > framePeak) framePeak = magnitude;
                     if (c < square.Length) square[c] += (double)v * v;
 
-                    if (abs_v >= LevelMeter.FullScale)
+                    if (magnitude >= LevelMeter.FullScale)
                     {
                         if (++full[c] >= LevelMeter.MinClipRun) mark |= WaveMark.Clip;
                     }
@@ -107,8 +107,8 @@ public static class SongAnalyzer
                     {
                         // Hits within 1/20 s of the last one count as the same click, so a burst
                         // of flagged samples adds one.
-                        if (frames - click_until > rate / 20) clicks++;
-                        click_until = frames;
+                        if (frames - clickUntil > rate / 20) clicks++;
+                        clickUntil = frames;
                         mark |= WaveMark.Click;
                     }
                     // Shifts the three-sample window; value holds the previous sample, which
@@ -118,7 +118,7 @@ public static class SongAnalyzer
                 if (channels >= 2) dot += (double)samples[i * channels] * samples[i * channels + 1];
 
                 // Nulta digitalna tišina, a ne slab šum.
-                if (frame_peak < Silence)
+                if (framePeak < Silence)
                 {
                     if (quietFrames++ == 0) quietStart = frames;
                 }
@@ -129,14 +129,14 @@ public static class SongAnalyzer
                     // silence began. At 44100 Hz that is 882 silent frames within 2205 frames of
                     // loud audio; silence still running at the end is never recorded.
                     if (quietFrames > 0 && quietFrames >= DropoutMinimum.TotalSeconds * rate
-                        && before >= DropoutAfter && quietStart - before_at <= rate / 20)
+                        && before >= DropoutAfter && quietStart - beforeAt <= rate / 20)
                         dropoutRanges.Add((quietStart, frames));
                     quietFrames = 0;
 
-                    if (frame_peak >= DropoutAfter) { before = frame_peak; before_at = frames; }
+                    if (framePeak >= DropoutAfter) { before = framePeak; beforeAt = frames; }
                 }
 
-                if (frame_peak > tilePeak) tilePeak = frame_peak;
+                if (framePeak > tilePeak) tilePeak = framePeak;
                 // Closes a tile every rate/100 frames, e.g. 441 frames at 44100 Hz, storing its
                 // peak and the marks gathered in it.
                 if (++inTile == tile)
@@ -164,7 +164,7 @@ public static class SongAnalyzer
         var lossless = extension is not null && LosslessCodecs.Contains(extension);
         // Allowed shortfall is 10 ms for lossless and 50 ms otherwise; e.g. 4410 missing frames at
         // 44100 Hz give 100 ms.
-        var declared = reader.LengthFrames is { } declaredFrames
+        var missingMs = reader.LengthFrames is { } declaredFrames
                        && declaredFrames - frames > (lossless ? rate / 100 : rate / 20)
             ? (int)Math.Round(1000.0 * (declaredFrames - frames) / rate) : 0;
 
@@ -178,8 +178,8 @@ public static class SongAnalyzer
             _ => BandwidthKind.Unknown,
         };
 
-        var integrated = loudness.Integrated().Item1;
-        var lra = loudness.LoudnessRange().Item1;
+        var integrated = loudness.Integrated().Lufs;
+        var lra = loudness.LoudnessRange().Lu;
         // Normalised dot product of the first two channels, from −1 to 1; null if either channel
         // is all zero.
         double? correlation = channels >= 2 && square[0] > 0 && square[1] > 0
@@ -190,9 +190,9 @@ public static class SongAnalyzer
 
         // The end counts as cut only when its loudest tile in the first or last two (20 ms)
         // reaches 0.25 and the silence there is measured and under 5 ms.
-        var silence_start = level.LeadingSilence(rate); var silence_end = level.TrailingSilence(rate);
+        var silenceStart = level.LeadingSilence(rate); var silenceEnd = level.TrailingSilence(rate);
         var noise = level.NoiseFloorDbfs(rate);
-        var (heights, wave_marks) = Reduce(peaks, marks);
+        var (heights, waveMarks) = Reduce(peaks, marks);
 
         // The reported true peak never falls below the sample peak.
         return new Measurement(
@@ -200,19 +200,19 @@ public static class SongAnalyzer
             (int)Math.Round(1000.0 * frames / rate), rate, channels,
             integrated, lra, LinearToDecibels(Math.Max(truePeak.Peak, level.SamplePeak)),
             LinearToDecibels(level.SamplePeak), loudness.MaxMomentary(), level.ClipEvents, level.ClippedSamples, dropoutRanges.Count,
-            Rms(0), channels > 1 ? Rms(1) : Rms(0), heights, wave_marks, null)
+            Rms(0), channels > 1 ? Rms(1) : Rms(0), heights, waveMarks, null)
         {
             BandwidthHz = bandwidthKind != BandwidthKind.Unknown ? bandwidth.FrequencyHz : null,
             Bandwidth = bandwidthKind,
-            LeadingMs = (int?)silence_start?.TotalMilliseconds ?? 0,
-            TrailingMs = (int?)silence_end?.TotalMilliseconds ?? 0,
+            LeadingMs = (int?)silenceStart?.TotalMilliseconds ?? 0,
+            TrailingMs = (int?)silenceEnd?.TotalMilliseconds ?? 0,
             NoiseFloorDbfs = noise is { } n && double.IsFinite(n) ? n : null,
             DcOffsetPercent = level.DcOffsetPercent(),
             Correlation = correlation,
             Clicks = clicks,
-            CutStart = head >= CutLevel && silence_start is { TotalMilliseconds: < 5 },
-            CutEnd = tail >= CutLevel && silence_end is { TotalMilliseconds: < 5 },
-            MissingMs = declared,
+            CutStart = head >= CutLevel && silenceStart is { TotalMilliseconds: < 5 },
+            CutEnd = tail >= CutLevel && silenceEnd is { TotalMilliseconds: < 5 },
+            MissingMs = missingMs,
             Fingerprint = fingerprinter.Finish(TimeSpan.FromSeconds((double)frames / rate)).Serialize(),
         };
     }
@@ -239,7 +239,7 @@ public static class SongAnalyzer
     internal static (byte[] Heights, byte[] Marks) Reduce(List<float> peaks, List<WaveMark> marks)
     {
         var columns = Math.Min(Measurement.Points, peaks.Count);
-        var heights = new byte[columns]; var includes = new byte[columns];
+        var heights = new byte[columns]; var columnMarks = new byte[columns];
         for (int i = 0; i < columns; i++)
         {
             // Tile range [a, b) for the column; e.g. 1000 tiles into 800 columns gives 1.25 tiles
@@ -250,8 +250,8 @@ public static class SongAnalyzer
             for (int t = a; t < Math.Max(b, a + 1); t++) { highest = Math.Max(highest, peaks[t]); mark |= marks[t]; }
             // Peaks above full scale are clamped to 1 before scaling to 0–255.
             heights[i] = (byte)Math.Clamp(Math.Round(Math.Min(1f, highest) * 255), 0, 255);
-            includes[i] = (byte)mark;
+            columnMarks[i] = (byte)mark;
         }
-        return (heights, includes);
+        return (heights, columnMarks);
     }
 }

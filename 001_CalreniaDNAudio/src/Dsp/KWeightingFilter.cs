@@ -71,10 +71,10 @@ internal sealed class KWeightingFilter
     /// </summary>
     public void FlushDenormals()
     {
-        flushBuffer(_s1);
-        flushBuffer(_s2);
-        flushBuffer(_s3);
-        flushBuffer(_s4);
+        FlushBuffer(_s1);
+        FlushBuffer(_s2);
+        FlushBuffer(_s3);
+        FlushBuffer(_s4);
     }
-    static void flushBuffer(double[] data) { for (int i = 0;i<data.Length;i++) { if(Math.Abs(data[i])<1e-25) data[i] = 0; } }
+    static void FlushBuffer(double[] data) { for (int i = 0;i<data.Length;i++) { if(Math.Abs(data[i])<1e-25) data[i] = 0; } }
 }

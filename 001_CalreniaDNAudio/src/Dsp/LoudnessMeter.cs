@@ -129,7 +129,7 @@ sealed class LoudnessMeter
     }
 
     /// <summary>Raspon glasnoće (LU) — informativno.</summary>
-    public (double? Lufs, string? Reason) LoudnessRange()
+    public (double? Lu, string? Reason) LoudnessRange()
     {
         double[] windows = Windows(StepsPerShortTerm);
         if (windows.Length == 0) return (null, "snimak je kraći od 3 s (potrebno za kratkoročnu glasnoću)");

@@ -30,7 +30,7 @@ internal sealed class TruePeakMeter
         var phases = Enumerable.Range(0, _factor)
             .Select(_ => new List<double>())
             .ToArray();
-        var taps = Enumerable.Range(0, _factor)
+        var offsets = Enumerable.Range(0, _factor)
             .Select(_ => new List<int>())
             .ToArray();
         for (var n = 0; n < Taps; n++)
@@ -46,11 +46,11 @@ internal sealed class TruePeakMeter
             if (Math.Abs(value) > 1e-12)
             {
                 phases[n % _factor].Add(value);
-                taps[n % _factor].Add(n / _factor);
+                offsets[n % _factor].Add(n / _factor);
             }
         }
         _coefficients = phases.Select(phase => phase.ToArray()).ToArray();
-        _offsets = taps.Select(offset => offset.ToArray()).ToArray();
+        _offsets = offsets.Select(phase => phase.ToArray()).ToArray();
         _history = Enumerable.Range(0, channels).Select(_ => new double[_length]).ToArray();
     }
 

@@ -16,81 +16,79 @@ internal static class FlacGain
     {
         var file = File.ReadAllBytes(source);
         var (id3, blocks, _) = Blocks(file);
-        var opis = blocks.First(block => block.Type == StreamInfo).Data;
+        var streamInfo = blocks.First(block => block.Type == StreamInfo).Data;
         // STREAMINFO: minimum and maximum block and frame size, then at byte 10 the sample rate
         // (20 bits), the number of channels (3 bits, stored minus one), the bits per sample (5 bits,
         // stored minus one), the total sample count (36 bits) and an MD5 of the audio (16 bytes).
-        var bits = ((opis[12] & 0x1) << 4 | opis[13] >> 4) + 1;
+        var bits = ((streamInfo[12] & 0x1) << 4 | streamInfo[13] >> 4) + 1;
         if (bits is not (16 or 24))
             throw new InvalidDataException($"FLAC sa {bits} bita po uzorku — u ovoj verziji menjaju se samo 16 i 24-bitni.");
 
         // Total sample count per channel, 36 bits: low four bits of byte 13 then bytes 14 to 17; 0
         // means unknown.
-        var ukupno = (long)(opis[13] & 0xF) << 32 | (long)opis[14] << 24 | (long)opis[15] << 16 | (long)opis[16] << 8 | opis[17];
-        var zadrzi = ukupno - startFrames - endFrames;
-        if ((startFrames > 0 || endFrames > 0) && zadrzi <= 0)
-            throw new InvalidDataException(ukupno == 0
+        var total = (long)(streamInfo[13] & 0xF) << 32 | (long)streamInfo[14] << 24 | (long)streamInfo[15] << 16 | (long)streamInfo[16] << 8 | streamInfo[17];
+        var kept = total - startFrames - endFrames;
+        if ((startFrames > 0 || endFrames > 0) && kept <= 0)
+            throw new InvalidDataException(total == 0
                 ? "FLAC ne kaže koliko je dugačak, ne može da se seče. Fajl nije promenjen."
                 : "Posle sečenja ne bi ostalo ništa od pesme, fajl nije promenjen.");
 
         // Reader over the original: the whole recording or only the kept part.
         IPcmReader Open() => startFrames <= 0 && endFrames <= 0
             ? new AudioDecoder().Open(source)
-            : new CroppedReader(new AudioDecoder().Open(source), startFrames, zadrzi);
+            : new CroppedReader(new AudioDecoder().Open(source), startFrames, kept);
 
         // The encode lands on temporary files; the target is only overwritten after checking.
-        var privremeni = Path.Combine(Path.GetTempPath(), $"calrenia-dn-{Guid.NewGuid():N}.flac");
-        var novi = Path.ChangeExtension(privremeni, ".novi.flac");
+        var encoded = Path.Combine(Path.GetTempPath(), $"calrenia-dn-{Guid.NewGuid():N}.flac");
+        var rebuilt = Path.ChangeExtension(encoded, ".novi.flac");
         try
         {
             using (var reader = Open())
-                MediaFoundationEncoder.EncodeToFlac(new Scaled(reader, bits, factor, cancellationToken), privremeni);
+                MediaFoundationEncoder.EncodeToFlac(new Scaled(reader, bits, factor, cancellationToken), encoded);
 
             // STREAMINFO and the seek table describe the new audio, so they come from the new encode;
             // tags, pictures and the other blocks come from the original.
-            var svezvuk = File.ReadAllBytes(privremeni);
-            var ceo = Blocks(svezvuk);
-            var opisi = ceo.blocks;
-            var od = ceo.zvuk;
+            var encodedFile = File.ReadAllBytes(encoded);
+            var (_, encodedBlocks, audioStart) = Blocks(encodedFile);
             // STREAMINFO and SEEKTABLE come from the new encode, the rest from the original; old
             // padding is dropped because one fresh block is added last.
-            var zaglavlja = opisi.Where(block => block.Type is StreamInfo or SeekTable).Concat(
+            var metadata = encodedBlocks.Where(block => block.Type is StreamInfo or SeekTable).Concat(
                 blocks.Where(block => block.Type is not (StreamInfo or SeekTable or Padding))).ToList();
 
-            zaglavlja.Add((Padding, new byte[4096])); // room for tags to grow without rewriting the audio
+            metadata.Add((Padding, new byte[4096])); // room for tags to grow without rewriting the audio
 
-            using (var file3 = File.Create(novi))
+            using (var output = File.Create(rebuilt))
             {
-                file3.Write(id3);
-                file3.Write("fLaC"u8);
-                Span<byte> glava = stackalloc byte[4];
-                for (var i = 0; i < zaglavlja.Count; i++)
+                output.Write(id3);
+                output.Write("fLaC"u8);
+                Span<byte> header = stackalloc byte[4];
+                for (var i = 0; i < metadata.Count; i++)
                 {
                     // The high bit marks the last metadata block; lengths are 24-bit big-endian.
-                    glava[0] = (byte)(zaglavlja[i].Type | (i == zaglavlja.Count - 1 ? 0x80 : 0));
-                    glava[1] = (byte)(zaglavlja[i].Data.Length >> 16);
-                    glava[2] = (byte)(zaglavlja[i].Data.Length >> 8);
-                    glava[3] = (byte)zaglavlja[i].Data.Length;
-                    file3.Write(glava);
-                    file3.Write(zaglavlja[i].Data);
+                    header[0] = (byte)(metadata[i].Type | (i == metadata.Count - 1 ? 0x80 : 0));
+                    header[1] = (byte)(metadata[i].Data.Length >> 16);
+                    header[2] = (byte)(metadata[i].Data.Length >> 8);
+                    header[3] = (byte)metadata[i].Data.Length;
+                    output.Write(header);
+                    output.Write(metadata[i].Data);
                 }
                 // Audio frames of the new encode start right after its own metadata.
-                file3.Write(svezvuk.AsSpan(od));
+                output.Write(encodedFile.AsSpan(audioStart));
             }
 
             // A second reader re-decodes the original, because the first was disposed after
             // encoding.
-            Check(Open(), novi, bits, factor, cancellationToken);
+            Check(Open(), rebuilt, bits, factor, cancellationToken);
 
-            File.Copy(novi, target, true);
+            File.Copy(rebuilt, target, true);
             // The audio was already checked on the temporary file; here only that the copy landed intact.
-            if (!File.ReadAllBytes(target).AsSpan().SequenceEqual(File.ReadAllBytes(novi)))
+            if (!File.ReadAllBytes(target).AsSpan().SequenceEqual(File.ReadAllBytes(rebuilt)))
                 throw new IOException("Nova verzija nije zapisana tačno (disk?) — fajl nije promenjen.");
         }
         finally
         {
-            File.Delete(privremeni);
-            File.Delete(novi);
+            File.Delete(encoded);
+            File.Delete(rebuilt);
         }
     }
 
@@ -130,37 +128,37 @@ internal static class FlacGain
         if (got.Read(values) != 0) throw new InvalidDataException("Nova verzija FLAC-a je duža od originala — fajl nije promenjen.");
     }
 
-    private static (byte[] id3, List<(int Type, byte[] Data)> blocks, int zvuk) Blocks(byte[] data)
+    private static (byte[] id3, List<(int Type, byte[] Data)> blocks, int audio) Blocks(byte[] data)
     {
         // Skip an ID3v2 tag in front of the stream, if any (a footer adds ten more bytes).
-        var pocetak = 0;
+        var at = 0;
         if (data.Length > 10 && data.AsSpan(0, 3).SequenceEqual("ID3"u8))
         {
             // ID3v2 size is a syncsafe integer: four bytes of seven bits each.
-            var dlaka = (data[6] & 0x7F) << 21 | (data[7] & 0x7F) << 14 | (data[8] & 0x7F) << 7 | (data[9] & 0x7F);
+            var size = (data[6] & 0x7F) << 21 | (data[7] & 0x7F) << 14 | (data[8] & 0x7F) << 7 | (data[9] & 0x7F);
             // Flag bit 0x10 means a footer follows the tag.
-            pocetak = 10 + dlaka + ((data[5] & 0x10) != 0 ? 10 : 0);
+            at = 10 + size + ((data[5] & 0x10) != 0 ? 10 : 0);
         }
-        if (pocetak + 4 > data.Length || !data.AsSpan(pocetak, 4).SequenceEqual("fLaC"u8))
+        if (at + 4 > data.Length || !data.AsSpan(at, 4).SequenceEqual("fLaC"u8))
             throw new InvalidDataException("Fajl nije ispravan FLAC.");
 
-        var id3 = data[..pocetak];
-        pocetak += 4;
+        var id3 = data[..at];
+        at += 4;
         var blocks = new List<(int Type, byte[] Data)>();
         bool last;
         do
         {
-            if (pocetak + 4 > data.Length) throw new InvalidDataException("Opis FLAC fajla je oštećen.");
-            last = (data[pocetak] & 0x80) != 0;
-            var type = data[pocetak] & 0x7F;
-            var length = data[pocetak + 1] << 16 | data[pocetak + 2] << 8 | data[pocetak + 3];
-            if (pocetak + 4 + length > data.Length) throw new InvalidDataException("Opis FLAC fajla je oštećen.");
-            blocks.Add((type, data[(pocetak + 4)..(pocetak + 4 + length)]));
-            pocetak += 4 + length;
+            if (at + 4 > data.Length) throw new InvalidDataException("Opis FLAC fajla je oštećen.");
+            last = (data[at] & 0x80) != 0;
+            var type = data[at] & 0x7F;
+            var length = data[at + 1] << 16 | data[at + 2] << 8 | data[at + 3];
+            if (at + 4 + length > data.Length) throw new InvalidDataException("Opis FLAC fajla je oštećen.");
+            blocks.Add((type, data[(at + 4)..(at + 4 + length)]));
+            at += 4 + length;
         } while (!last);
 
         if (!blocks.Any(block => block.Type == StreamInfo)) throw new InvalidDataException("FLAC nema opis zvuka (STREAMINFO).");
-        return (id3, blocks, pocetak);
+        return (id3, blocks, at);
     }
 
     /// <summary>Samples of the reader scaled by the factor, as 16- or 24-bit little-endian PCM clipped to the bit depth.</summary>

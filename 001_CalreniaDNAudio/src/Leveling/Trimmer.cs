@@ -62,7 +62,7 @@ namespace Calrenia.DN.Audio.Leveling;
                 _running.Wait(ct);
                 // Sečenje radi sa nižim prioritetom niti; prioritet se posle vraća.
                 var self = Thread.CurrentThread;
-                var asked = self.Priority;
+                var priority = self.Priority;
                 // The priority is taken from the pool thread itself, so it must go back to the old
                 // value in finally, or later unrelated work on that thread would keep running
                 // lower.
@@ -79,7 +79,7 @@ namespace Calrenia.DN.Audio.Leveling;
                 {
                     problem = $"{song.Path}: {FileErrors.Why(ex)}";
                 }
-                finally { self.Priority = asked; }
+                finally { self.Priority = priority; }
 
                 // The counters, the problem list and the progress report share one lock, so Done
                 // in each report rises by one with no gaps, even with two songs running at once.
@@ -111,7 +111,7 @@ namespace Calrenia.DN.Audio.Leveling;
             var level = levels.Get(work.SongId);
 
             var extension = Path.GetExtension(work.Path);
-            var lossless = LevelPlanner.IsMp3(work.Path);
+            var mp3 = LevelPlanner.IsMp3(work.Path);
 
             // A fresh GUID name keeps parallel songs from sharing temp files. The extension is
             // kept so the decoder can pick the format from the name.
@@ -127,27 +127,27 @@ namespace Calrenia.DN.Audio.Leveling;
                 float silence;
                 Core.Measure.Measurement remeasured;
 
-                if (lossless)
+                if (mp3)
                 {
                     // MP3 se seče po celim okvirima, da ostali ostanu bajt po bajt isti; ponovno kodiranje bi promenilo zvuk.
                     var bytes = File.ReadAllBytes(work.Path);
                     var layout = Mp3Parser.Parse(bytes);
-                    var (cutFrom, cutLenght) = Mp3Cut.Frames(layout, work.StartMs, work.EndMs);
-                    var cut = Mp3Cut.Cut(bytes, layout, cutFrom, cutLenght);
+                    var (head, tail) = Mp3Cut.Frames(layout, work.StartMs, work.EndMs);
+                    var cut = Mp3Cut.Cut(bytes, layout, head, tail);
 
                     File.WriteAllBytes(working, cut);
 
-                    var frame = Mp3Cut.FrameSamples(layout.Frames[0].Header);
+                    var frameSamples = Mp3Cut.FrameSamples(layout.Frames[0].Header);
                     // Frames here are MP3 frames turned into sample frames. For example, 3 cut
                     // frames of 1152 samples each give 3456, which is also what the comparer skips
                     // in the original.
-                    startFrames = (long)cutFrom * frame;
-                    endFrames = (long)cutLenght * frame;
+                    startFrames = (long)head * frameSamples;
+                    endFrames = (long)tail * frameSamples;
 
                     // Ako je jačina podešena na MP3 okvirima, zapis o tome se prilagođava isečenom fajlu.
                     if (level?.Method == "mp3")
                     {
-                        updatedLevel = Mp3Level(level, layout, cut, cutFrom, cutLenght);
+                        updatedLevel = Mp3Level(level, layout, cut, head, tail);
                     }
                 }
                 else
@@ -307,7 +307,7 @@ namespace Calrenia.DN.Audio.Leveling;
     internal sealed class CroppedReader(IPcmReader reader, long skip, long count) : IPcmReader
     {
         private readonly IPcmReader reader = reader;
-        private readonly long doneness = count;
+        private readonly long length = count;
         /// <summary>
         /// Skip and count are kept in samples, which are frames times channels.
         /// </summary>
@@ -317,13 +317,13 @@ namespace Calrenia.DN.Audio.Leveling;
 
         public int SampleRate => reader.SampleRate;
         public int Channels => reader.Channels;
-        public long? LengthFrames => doneness;
-        public TimeSpan? Duration => TimeSpan.FromSeconds(doneness / (double)reader.SampleRate);
+        public long? LengthFrames => length;
+        public TimeSpan? Duration => TimeSpan.FromSeconds(length / (double)reader.SampleRate);
         /// <summary>
         /// The position is derived from what is left to read. After an early end of the source,
         /// _left is 0 and the position reports the full count.
         /// </summary>
-        public long PositionFrames => doneness - _left / reader.Channels;
+        public long PositionFrames => length - _left / reader.Channels;
         public string? DecoderName => reader.DecoderName;
         public string? Codec => reader.Codec;
         public bool CanSeek => false;
@@ -358,8 +358,8 @@ namespace Calrenia.DN.Audio.Leveling;
     {
         private readonly IPcmReader fresh = fresh;
         private readonly IPcmReader original = original;
-        private readonly long pass = skipFrames;
-        private readonly float near = silence;
+        private readonly long skipFrames = skipFrames;
+        private readonly float silence = silence;
         private readonly float same = same;
         private readonly float[] _other = new float[65520];
         private bool _skipped;
@@ -423,8 +423,8 @@ namespace Calrenia.DN.Audio.Leveling;
             if (_skipped) return;
             _skipped = true;
 
-            // pass is in frames; for stereo, 441 frames are 882 samples.
-            var left = pass * Channels;
+            // skipFrames is in frames; for stereo, 441 frames are 882 samples.
+            var left = skipFrames * Channels;
             while (left > 0)
             {
                 var got = original.Read(_other.AsSpan(0, (int)Math.Min(left, _other.Length / Channels * Channels)));
@@ -445,7 +445,7 @@ namespace Calrenia.DN.Audio.Leveling;
             {
                 // The limit is absolute, so a sample of -0.002 fails a limit of 0.0014 just as
                 // +0.002 does.
-                if (Math.Abs(sample) > near)
+                if (Math.Abs(sample) > silence)
                 {
                     throw new InvalidDataException("U delu koji bi otišao ima zvuka, fajl nije promenjen.");
                 }

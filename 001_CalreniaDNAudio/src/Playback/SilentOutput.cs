@@ -20,7 +20,7 @@ internal sealed class SilentOutput : IAudioOutput
 
     public void Play()
     {
-        using var platno = _gate.EnterScope();
+        using var scope = _gate.EnterScope();
         _playing = true;
         if (_thread is not null) return;
         _thread = new Thread(Run) { IsBackground = true, Name = "Tihi audio izlaz" };
@@ -31,7 +31,7 @@ internal sealed class SilentOutput : IAudioOutput
     {
         // Taking _step waits for any read in progress, so no frames are counted after Pause
         // returns.
-        using var platno = _step.EnterScope();
+        using var scope = _step.EnterScope();
         _playing = false;
     }
 

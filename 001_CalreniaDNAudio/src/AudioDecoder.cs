@@ -78,15 +78,13 @@ public sealed class AudioDecoder : IAudioDecoder
         {
             string extension = System.IO.Path.GetExtension(path).ToLowerInvariant();
 
-            IPcmReader reader = extension switch
+            return extension switch
             {
                 ".wav" => OpenWave(stream, path),
                 ".aif" or ".aiff" => new WaveStreamPcmReader(new AiffFileReader(stream), "NAudio (AIFF)", "PCM", stream),
                 ".ogg" or ".oga" or ".opus" => OpenOgg(stream),
                 _ => OpenMediaFoundation(stream, extension)
             };
-
-            return reader;
         }
         catch (Exception ex) when (ex is not AudioDecodeException)
         {

@@ -25,7 +25,7 @@ internal sealed class SpectrumAnalyzer
     const double MinimumSeconds = 2.0;
 
     readonly int _sampleRate, _channels, _size;
-    readonly double[] _window, _frame = default!;
+    readonly double[] _window, _frame;
     readonly double[] _re, _im, _power;
     int _fill;
     long _usedFrames;

@@ -1,4 +1,3 @@
-using System.Globalization;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
@@ -319,6 +318,4 @@ public sealed class Leveler
 
     /// <summary>Lower-case hex SHA-256.</summary>
     private static string Sha(byte[] data) => Convert.ToHexStringLower(SHA256.HashData(data));
-
-    private static readonly CultureInfo Sr = CultureInfo.GetCultureInfo("sr-Latn-RS");
 }

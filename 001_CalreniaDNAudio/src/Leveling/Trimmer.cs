@@ -69,7 +69,7 @@ namespace Calrenia.DN.Audio.Leveling;
                 self.Priority = ThreadPriority.BelowNormal;
 
                 string? problem = null;
-                Core.Measure.Measurement? cut = null;
+                Measurement? cut = null;
                 try
                 {
                     before?.Invoke(song.Path);
@@ -103,7 +103,7 @@ namespace Calrenia.DN.Audio.Leveling;
             return new LevelOutcome(done, problems);
         }
 
-        private Core.Measure.Measurement Cut(TrimWork work, CancellationToken cancellationToken)
+        private Measurement Cut(TrimWork work, CancellationToken cancellationToken)
         {
             // This runs before anything is written, so a missing, changed, read-only or unmeasured
             // file fails with the library untouched.
@@ -125,7 +125,7 @@ namespace Calrenia.DN.Audio.Leveling;
                 long endFrames;
                 LevelRecord? updatedLevel = null;
                 float silence;
-                Core.Measure.Measurement remeasured;
+                Measurement remeasured;
 
                 if (mp3)
                 {
@@ -279,7 +279,7 @@ namespace Calrenia.DN.Audio.Leveling;
             }
         }
 
-        private Core.Measure.Measurement Checked(TrimWork work)
+        private Measurement Checked(TrimWork work)
         {
             var info = new FileInfo(work.Path);
             if (!info.Exists)

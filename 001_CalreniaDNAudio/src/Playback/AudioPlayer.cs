@@ -115,10 +115,9 @@ internal sealed class AudioPlayer(IAudioDecoder decoder, Func<IAudioOutput> outp
         IPcmReader reader;
         try
         {
-            var path = item.Path;
             // The decoder opens on a worker thread; cancellation only stops the task from
             // starting, not an Open already running.
-            reader = await Task.Run(() => decoder.Open(path), cancellationToken).ConfigureAwait(false);
+            reader = await Task.Run(() => decoder.Open(item.Path), cancellationToken).ConfigureAwait(false);
         }
         catch (Exception ex)
         {

@@ -105,7 +105,7 @@ internal sealed unsafe class MediaFoundationPcmReader : IPcmReader {
         var frame = (long)(Math.Max(0, position.TotalSeconds) * SampleRate);
         _ended = false;
 
-        // Iza kraja nema premotavanja. Medija Sorsu tada ode u grešku umesto da javi kraj,
+        // Iza kraja nema premotavanja. Media Source tada ode u grešku umesto da javi kraj,
         // pa bi svaki čitalac tu greku hvatao i umesto dovrsenog plejbeka ostao bez ičega.
         if(LengthFrames is { } length && frame >= length) {
             _decodedOffset = _decodedCount = 0;

@@ -189,13 +189,13 @@ internal sealed class OpusPcmReader : IPcmReader
     {
         _stream = stream;
         _head = OggProbe.ReadOpusHead(stream)
-            ?? throw new AudioDecodeException("Opus zaglavlje (OpusHead) nedostaje ili je oštećeno.", null!);
+            ?? throw new AudioDecodeException("Opus zaglavlje (OpusHead) nedostaje ili je oštećeno.");
         if (_head.Channels is < 1 or > 2)
         {
             // Disposes the stream only on this error; when the header is missing the stream is
             // left to the caller.
             stream.Dispose();
-            throw new AudioDecodeException($"Opus sa {_head.Channels} kanala (višekanalni tok) nije podržan — samo mono i stereo.", null!);
+            throw new AudioDecodeException($"Opus sa {_head.Channels} kanala (višekanalni tok) nije podržan — samo mono i stereo.");
         }
         _decoded = new float[MaxFrame * _head.Channels];
         (_reader, _decoder) = Open();
@@ -269,7 +269,7 @@ internal sealed class OpusPcmReader : IPcmReader
             // LastError razlikuje oštećenje od kraja.
             var error = _reader.LastError;
             if (error is not null && error.Length > 0)
-                throw new AudioDecodeException($"Opus tok je oštećen posle {_position / (double)Rate:0.0} s: {error}", null!);
+                throw new AudioDecodeException($"Opus tok je oštećen posle {_position / (double)Rate:0.0} s: {error}");
             ThrowIfCutShort();
             return false;
         }
@@ -297,7 +297,7 @@ internal sealed class OpusPcmReader : IPcmReader
         // pre-skip removed, matching _position.
         if (_exact && _covered is { } covered && _position + Rate / 20 < covered - _head.PreSkip)
             throw new AudioDecodeException(string.Create(CultureInfo.GetCultureInfo("sr-Latn-RS"),
-                $"Opus tok je oštećen: dekodiranje je stalo posle {_position / (double)Rate:0.0} s, a stranice fajla pokrivaju bar {(covered - _head.PreSkip) / (double)Rate:0.0} s."), null!);
+                $"Opus tok je oštećen: dekodiranje je stalo posle {_position / (double)Rate:0.0} s, a stranice fajla pokrivaju bar {(covered - _head.PreSkip) / (double)Rate:0.0} s."));
     }
 
     public void Seek(TimeSpan position)
@@ -328,8 +328,8 @@ internal sealed class OpusPcmReader : IPcmReader
         _stream.Position = 0;
         // The read stream gets its own decoder instance; the second one is the one this class uses
         // for decoding.
-        return (new OpusOggReadStream(Concentus.OpusCodecFactory.CreateDecoder(Rate, _head.Channels), _stream),
-            Concentus.OpusCodecFactory.CreateDecoder(Rate, _head.Channels));
+        return (new OpusOggReadStream(OpusCodecFactory.CreateDecoder(Rate, _head.Channels), _stream),
+            OpusCodecFactory.CreateDecoder(Rate, _head.Channels));
     }
 
     public void Dispose() => _stream.Dispose();

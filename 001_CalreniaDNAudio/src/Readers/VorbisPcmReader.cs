@@ -25,7 +25,7 @@ internal sealed class VorbisPcmReader : IPcmReader
         if (_reader.Channels <= 0 || _reader.SampleRate <= 0)
         {
             _reader.Dispose();
-            throw new AudioDecodeException("Ogg Vorbis tok nema ispravan format zvuka.", null!);
+            throw new AudioDecodeException("Ogg Vorbis tok nema ispravan format zvuka.");
         }
     }
 
@@ -52,7 +52,7 @@ internal sealed class VorbisPcmReader : IPcmReader
             // prepoznaje po tome što pozicija stiže do zvuka koji pokrivaju stranice fajla.
             if (read == 0 && safe > 0 && _covered is { } covered && _reader.SamplePosition + SampleRate / 20 < covered)
                 throw new AudioDecodeException($"Ogg Vorbis tok je oštećen: dekodiranje je stalo posle {_reader.SamplePosition / (double)SampleRate:0.0} s, " +
-                    $"a stranice fajla pokrivaju bar {covered / (double)SampleRate:0.0} s.", null!);
+                    $"a stranice fajla pokrivaju bar {covered / (double)SampleRate:0.0} s.");
             return read - read % Channels;
         }
         catch (Exception ex) when (ex is InvalidDataException or IndexOutOfRangeException or ArgumentException or EndOfStreamException)

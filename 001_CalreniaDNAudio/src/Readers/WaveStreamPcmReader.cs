@@ -21,7 +21,7 @@ internal sealed class WaveStreamPcmReader : IPcmReader
         DecoderName = decoder;
         Codec = codec;
         if (_channels <= 0 || _samples.WaveFormat.SampleRate <= 0)
-            throw new AudioDecodeException("Dekoder je prijavio neispravan format zvuka.", null!);
+            throw new AudioDecodeException("Dekoder je prijavio neispravan format zvuka.");
     }
 
     public int SampleRate => _samples.WaveFormat.SampleRate;

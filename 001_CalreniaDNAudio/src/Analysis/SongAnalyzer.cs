@@ -18,7 +18,7 @@ public static class SongAnalyzer
     internal const float CutLevel = 0.25f;
 
     // Formati bez gubitaka: kod njih se i manja razlika u dužini računa kao nedostatak.
-    static readonly HashSet<string> LosslessCodecs = new(StringComparer.OrdinalIgnoreCase)
+    static readonly HashSet<string> LosslessExtensions = new(StringComparer.OrdinalIgnoreCase)
         { ".flac", ".wav", ".aif", ".aiff" };
 
     /// <summary>
@@ -161,7 +161,7 @@ public static class SongAnalyzer
                 marks[t] |= WaveMark.Dropout;
 
         // Zaglavlje najavljuje više okvira nego što je dekodirano: nedostaje kraj.
-        var lossless = extension is not null && LosslessCodecs.Contains(extension);
+        var lossless = extension is not null && LosslessExtensions.Contains(extension);
         // Allowed shortfall is 10 ms for lossless and 50 ms otherwise; e.g. 4410 missing frames at
         // 44100 Hz give 100 ms.
         var missingMs = reader.LengthFrames is { } declaredFrames
